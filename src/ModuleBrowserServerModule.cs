@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Routing;
+using Microsoft.Extensions.Caching.Memory;
 using MelnoLia.AMS.Interfaces;
 using MelnoLia.AMS.Services;
 using MelnoLia.AMS.Hubs;

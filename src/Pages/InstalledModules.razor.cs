@@ -16,6 +16,8 @@ namespace MelnoLia.Modules.ModuleBrowser.Pages
         private string? _pluginNameSearch;
         private AgentPluginInstanceState? _stateFilter;
 
+        private bool _hasAnyFilter => !string.IsNullOrWhiteSpace(_pluginNameSearch) || _stateFilter is not null;
+
         private string SummaryLine
         {
             get
