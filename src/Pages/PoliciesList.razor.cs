@@ -70,11 +70,11 @@ public partial class PoliciesList : ComponentBase
             // Second load so the grid reflects the prefilled module search before the dialog
             // appears over it.
             await ReloadAsync();
-            // Strips the query string with replace: true so a refresh or back navigation does not
-            // reopen the add dialog; this runs before the dialog opens because OpenAddDialog
-            // awaits until the dialog closes.
-            Nav.NavigateTo(Nav.Uri.Split('?')[0], forceLoad: false, replace: true);
             await OpenAddDialog(preFillId);
+            // Strips the query string with replace: true so a refresh or back navigation does not
+            // reopen the add dialog; this runs after the dialog closes because DialogService
+            // closes every open dialog when the location changes.
+            Nav.NavigateTo(Nav.Uri.Split('?')[0], forceLoad: false, replace: true);
         }
     }
 

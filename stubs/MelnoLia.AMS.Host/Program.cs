@@ -15,6 +15,7 @@ using Microsoft.Extensions.Caching.Memory;
 using Radzen;
 
 var builder = WebApplication.CreateBuilder(args);
+builder.WebHost.UseStaticWebAssets(); // Radzen's theme and script from the package, in any environment
 if (builder.Configuration["Seed"] is { Length: > 0 } seedFile)
     builder.Configuration.AddJsonFile(Path.GetFullPath(seedFile), optional: false);
 
