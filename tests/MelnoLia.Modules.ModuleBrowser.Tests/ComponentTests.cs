@@ -14,6 +14,9 @@ public sealed class RepositoryEditDialogTests : ModuleTestContext
 {
     public RepositoryEditDialogTests() => Services.AddHttpClient();
 
+    // The probe is a real HTTP round trip; a cold runner needs more than bUnit's one-second default.
+    private static readonly TimeSpan NetworkWait = TimeSpan.FromSeconds(15);
+
     private (IRenderedComponent<Radzen.Blazor.RadzenDialog>, Task<dynamic>) Open(RepositoryConfiguration? existing = null) =>
         OpenDialog<RepositoryEditDialog>(existing is null ? new() : new() { ["Existing"] = existing });
 
@@ -57,7 +60,7 @@ public sealed class RepositoryEditDialogTests : ModuleTestContext
         var (cut, _) = Open();
         Type(cut, "https://modules.example", repository.Urls.First() + "/");
         Button(cut, "Test connection").Click();
-        cut.WaitForAssertion(() => Assert.EndsWith("✓ Reachable — 200 OK", cut.Find(".rz-alert").TextContent.Trim()));
+        cut.WaitForAssertion(() => Assert.EndsWith("✓ Reachable — 200 OK", cut.Find(".rz-alert").TextContent.Trim()), NetworkWait);
 
         var closedPort = new TcpListener(IPAddress.Loopback, 0);
         closedPort.Start();
@@ -65,7 +68,7 @@ public sealed class RepositoryEditDialogTests : ModuleTestContext
         closedPort.Stop();
         Type(cut, "https://modules.example", $"http://127.0.0.1:{port}");
         Button(cut, "Test connection").Click();
-        cut.WaitForAssertion(() => Assert.Contains("✗ Connection failed:", cut.Find(".rz-alert").TextContent));
+        cut.WaitForAssertion(() => Assert.Contains("✗ Connection failed:", cut.Find(".rz-alert").TextContent), NetworkWait);
     }
 }
 
