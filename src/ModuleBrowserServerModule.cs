@@ -14,8 +14,9 @@ public class ModuleBrowserServerModule : ModuleBrowserModule, IServerModule
 {
     public void MapEndpoints(IEndpointRouteBuilder app)
     {
+        // Admin and SuperAdmin only, as on the module's pages.
         var group = app.MapGroup("/api/modules")
-           .RequireAuthorization();
+           .RequireAuthorization(policy => policy.RequireRole("Admin", "SuperAdmin"));
 
         group.MapPost("/install/{id}", async (string id, string version, ModuleInstaller installer, ModuleLoader loader) =>
         {
@@ -241,7 +242,7 @@ public class ModuleBrowserServerModule : ModuleBrowserModule, IServerModule
             }
 
             // 3) Attach the Role to this Agent
-            await agentRoles.AttachAsync(agentId, roleId, ct);
+            if (!await agentRoles.AttachAsync(agentId, roleId, ct)) return Results.NotFound();
 
             return Results.Ok(new { agentId, roleId });
         });

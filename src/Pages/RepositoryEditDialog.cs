@@ -256,7 +256,7 @@ public class RepositoryEditDialog : ComponentBase
     {
       var client = HttpClientFactory.CreateClient();
       // Probe the repository's /api/health endpoint.
-      var origin = Url.TrimEnd('/');
+      var origin = Url.Trim().TrimEnd('/');
       using var resp = await client.GetAsync(origin + "/api/health");
       // Any 2xx status counts as reachable. Other statuses still got an answer, so the message
       // shows the code, the reason and the probed address.

@@ -29,10 +29,10 @@ public sealed class ApiTests : IDisposable
 
     public void Dispose() => _factory.Dispose();
 
-    private static WebApplicationFactory<Program> Host(string? user = "admin", bool repositoryEnabled = true) =>
+    private static WebApplicationFactory<Program> Host(string? user = "admin", bool repositoryEnabled = true, string roles = "SuperAdmin") =>
         new WebApplicationFactory<Program>().WithWebHostBuilder(b => b
             .UseSetting("User:Name", user ?? "")
-            .UseSetting("User:Roles", "SuperAdmin")
+            .UseSetting("User:Roles", roles)
             .UseSetting("Repositories:0:Enabled", repositoryEnabled.ToString()));
 
     private InMemoryModuleRepository Store => _factory.Services.GetRequiredService<InMemoryModuleRepository>();
@@ -109,32 +109,51 @@ public sealed class ApiTests : IDisposable
         Assert.Equal(HttpStatusCode.ServiceUnavailable, (await none.CreateClient().GetAsync("/api/modules/pubkey")).StatusCode);
     }
 
+    private static readonly Guid Some = Guid.NewGuid();
+    private static readonly (HttpMethod, string)[] Calls =
+    {
+        (HttpMethod.Post, "install/X?version=1.0.0"), (HttpMethod.Delete, "install/X/1.0.0"),
+        (HttpMethod.Get, "catalog/installed"), (HttpMethod.Post, "scan"),
+        (HttpMethod.Get, "policies"), (HttpMethod.Post, "policies"), (HttpMethod.Put, $"policies/{Some}"),
+        (HttpMethod.Delete, $"policies/{Some}"), (HttpMethod.Get, "policies/known-modules"),
+        (HttpMethod.Get, "roles"), (HttpMethod.Post, "roles"), (HttpMethod.Put, $"roles/{Some}"), (HttpMethod.Delete, $"roles/{Some}"),
+        (HttpMethod.Get, "role-policies"), (HttpMethod.Post, "role-policies"),
+        (HttpMethod.Put, $"role-policies/{Some}"), (HttpMethod.Delete, $"role-policies/{Some}"),
+        (HttpMethod.Get, "agent-plugins"), (HttpMethod.Post, "agents/enable"),
+        (HttpMethod.Get, $"agents/{Some}/roles"), (HttpMethod.Post, $"agents/{Some}/roles/{Some}"),
+        (HttpMethod.Delete, $"agents/{Some}/roles/{Some}"), (HttpMethod.Post, $"agents/{Some}/enable-for-agent"),
+        (HttpMethod.Get, $"agents/{Some}/host-services"),
+    };
+
     [Fact]
     public async Task Every_other_endpoint_refuses_an_anonymous_caller()
     {
         using var anonymous = Host(user: null);
         var http = anonymous.CreateClient();
-        var id = Guid.NewGuid();
-        var calls = new (HttpMethod, string)[]
-        {
-            (HttpMethod.Post, "install/X?version=1.0.0"), (HttpMethod.Delete, "install/X/1.0.0"),
-            (HttpMethod.Get, "catalog/installed"), (HttpMethod.Post, "scan"),
-            (HttpMethod.Get, "policies"), (HttpMethod.Post, "policies"), (HttpMethod.Put, $"policies/{id}"),
-            (HttpMethod.Delete, $"policies/{id}"), (HttpMethod.Get, "policies/known-modules"),
-            (HttpMethod.Get, "roles"), (HttpMethod.Post, "roles"), (HttpMethod.Put, $"roles/{id}"), (HttpMethod.Delete, $"roles/{id}"),
-            (HttpMethod.Get, "role-policies"), (HttpMethod.Post, "role-policies"),
-            (HttpMethod.Put, $"role-policies/{id}"), (HttpMethod.Delete, $"role-policies/{id}"),
-            (HttpMethod.Get, "agent-plugins"), (HttpMethod.Post, "agents/enable"),
-            (HttpMethod.Get, $"agents/{id}/roles"), (HttpMethod.Post, $"agents/{id}/roles/{id}"),
-            (HttpMethod.Delete, $"agents/{id}/roles/{id}"), (HttpMethod.Post, $"agents/{id}/enable-for-agent"),
-            (HttpMethod.Get, $"agents/{id}/host-services"),
-        };
-        foreach (var (method, url) in calls)
+        foreach (var (method, url) in Calls)
         {
             var response = await http.SendAsync(new HttpRequestMessage(method, "/api/modules/" + url));
             Assert.True(response.StatusCode == HttpStatusCode.Unauthorized, $"{method} {url}: {response.StatusCode}");
         }
         Assert.Equal(HttpStatusCode.Unauthorized, (await http.PostAsync("/hubs/agent/negotiate?negotiateVersion=1", null)).StatusCode);
+    }
+
+    [Fact]
+    public async Task Every_endpoint_but_pubkey_refuses_a_signed_in_caller_who_is_not_an_admin()
+    {
+        using var viewer = Host(user: "bob", roles: "Viewer");
+        viewer.Services.GetRequiredService<InMemoryModuleRepository>().KnownModules.Add(new KnownModuleDto("X", "1.0.0"));
+        var http = viewer.CreateClient();
+        foreach (var (method, url) in Calls)
+        {
+            var response = await http.SendAsync(new HttpRequestMessage(method, "/api/modules/" + url));
+            Assert.True(response.StatusCode == HttpStatusCode.Forbidden, $"{method} {url}: {response.StatusCode}");
+        }
+        Assert.Empty(viewer.Services.GetRequiredService<ModuleInstaller>().GetInstalledModules());
+
+        using var admin = Host(roles: "Admin");
+        admin.Services.GetRequiredService<InMemoryModuleRepository>().KnownModules.Add(new KnownModuleDto("X", "1.0.0"));
+        Assert.Equal(HttpStatusCode.OK, (await admin.CreateClient().PostAsync("/api/modules/install/X?version=1.0.0", null)).StatusCode);
     }
 
     [Fact]
