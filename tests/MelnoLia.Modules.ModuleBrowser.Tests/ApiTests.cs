@@ -125,16 +125,21 @@ public sealed class ApiTests : IDisposable
         (HttpMethod.Get, $"agents/{Some}/host-services"),
     };
 
+    private static async Task EveryCallAnswers(HttpClient http, HttpStatusCode expected)
+    {
+        foreach (var (method, url) in Calls)
+        {
+            var response = await http.SendAsync(new HttpRequestMessage(method, "/api/modules/" + url));
+            Assert.True(response.StatusCode == expected, $"{method} {url}: {response.StatusCode}");
+        }
+    }
+
     [Fact]
     public async Task Every_other_endpoint_refuses_an_anonymous_caller()
     {
         using var anonymous = Host(user: null);
         var http = anonymous.CreateClient();
-        foreach (var (method, url) in Calls)
-        {
-            var response = await http.SendAsync(new HttpRequestMessage(method, "/api/modules/" + url));
-            Assert.True(response.StatusCode == HttpStatusCode.Unauthorized, $"{method} {url}: {response.StatusCode}");
-        }
+        await EveryCallAnswers(http, HttpStatusCode.Unauthorized);
         Assert.Equal(HttpStatusCode.Unauthorized, (await http.PostAsync("/hubs/agent/negotiate?negotiateVersion=1", null)).StatusCode);
     }
 
@@ -144,11 +149,7 @@ public sealed class ApiTests : IDisposable
         using var viewer = Host(user: "bob", roles: "Viewer");
         viewer.Services.GetRequiredService<InMemoryModuleRepository>().KnownModules.Add(new KnownModuleDto("X", "1.0.0"));
         var http = viewer.CreateClient();
-        foreach (var (method, url) in Calls)
-        {
-            var response = await http.SendAsync(new HttpRequestMessage(method, "/api/modules/" + url));
-            Assert.True(response.StatusCode == HttpStatusCode.Forbidden, $"{method} {url}: {response.StatusCode}");
-        }
+        await EveryCallAnswers(http, HttpStatusCode.Forbidden);
         Assert.Empty(viewer.Services.GetRequiredService<ModuleInstaller>().GetInstalledModules());
 
         using var admin = Host(roles: "Admin");
