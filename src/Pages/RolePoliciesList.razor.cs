@@ -292,7 +292,7 @@ public class RolePoliciesList : ComponentBase
             card.OpenComponent<RadzenDataGrid<RoleTargetPolicyDto>>(3);
             // The grid is given the same list instance that ReloadAsync replaces; a reload assigns
             // a new list and the next render passes the new reference.
-            card.AddComponentParameter(4, "Data", (IEnumerable<RoleTargetPolicyDto>)_pins);
+            card.AddComponentParameter(4, "Data", _pins);
             card.AddComponentParameter(5, "AllowSorting", true);
             card.AddComponentParameter(6, "AllowFiltering", false);
             card.AddComponentParameter(7, "Density", Density.Compact);

@@ -195,10 +195,9 @@ public class RolePolicyEditDialog : ComponentBase
         }
 
         builder.OpenComponent<RadzenDropDown<string>>(4);
-        // The cast to the non-generic IEnumerable matches the dropdown's Data parameter type.
         // Parameters are set by name at runtime, so a wrong type would fail only when the
         // component renders.
-        builder.AddComponentParameter(5, "Data", (System.Collections.IEnumerable)_channelOptions);
+        builder.AddComponentParameter(5, "Data", _channelOptions);
         builder.AddComponentParameter(6, "Style", "width: 100%;");
         builder.AddComponentParameter(7, "Value", _channel);
         builder.AddComponentParameter(8, "ValueChanged", EventCallback.Factory.Create<string>(this, value => _channel = value));
