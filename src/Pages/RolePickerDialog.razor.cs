@@ -80,10 +80,8 @@ public class RolePickerDialog : ComponentBase
             content.AddAttribute(20, "style", "max-height: 280px; overflow-y: auto; display: flex; flex-direction: column; gap: 0.25rem;");
             // The sequence numbers inside this loop repeat for every row. Rows are matched by
             // position when the list is diffed, not by role identity.
-            foreach (var role in FilteredRoles)
+            foreach (var r in FilteredRoles)
             {
-                // The row's click handler, icon, text and badge all capture this per-row variable.
-                var r = role;
                 // Compares by Id rather than by reference, so the highlight survives if Roles is
                 // replaced with new instances of the same roles.
                 bool isSelected = _selected?.Id == r.Id;
