@@ -5,6 +5,7 @@ using Microsoft.Extensions.Caching.Memory;
 using MelnoLia.AMS.Interfaces;
 using MelnoLia.AMS.Services;
 using MelnoLia.AMS.Hubs;
+using MelnoLia.AMS.Models;
 using MelnoLia.ModuleRepository.Models;
 using MelnoLia.ModuleRepository.Services;
 
@@ -248,12 +249,12 @@ public class ModuleBrowserServerModule : ModuleBrowserModule, IServerModule
         });
 
         // Detected host services for an agent, read from the in-memory cache.
-        group.MapGet("/agents/{agentId:guid}/host-services", (Guid agentId, Microsoft.Extensions.Caching.Memory.IMemoryCache? cache) =>
+        group.MapGet("/agents/{agentId:guid}/host-services", (Guid agentId, IMemoryCache? cache) =>
         {
-            if (cache is null) return Results.Ok(Array.Empty<MelnoLia.AMS.Models.DetectedHostService>());
+            if (cache is null) return Results.Ok(Array.Empty<DetectedHostService>());
             var key = AgentHub.HostServicesCacheKey(agentId);
-            var services = cache.Get<IReadOnlyList<MelnoLia.AMS.Models.DetectedHostService>>(key);
-            return Results.Ok(services ?? Array.Empty<MelnoLia.AMS.Models.DetectedHostService>());
+            var services = cache.Get<IReadOnlyList<DetectedHostService>>(key);
+            return Results.Ok(services ?? Array.Empty<DetectedHostService>());
         });
 
         app.MapHub<AgentHub>("/hubs/agent")

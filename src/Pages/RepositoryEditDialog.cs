@@ -264,7 +264,7 @@ public class RepositoryEditDialog : ComponentBase
         ? new TestResult(true,  $"✓ Reachable — {(int)resp.StatusCode} {resp.ReasonPhrase}")
         : new TestResult(false, $"✗ {(int)resp.StatusCode} {resp.ReasonPhrase} from {origin}/api/health");
     }
-    catch (System.Exception ex)
+    catch (Exception ex)
     {
       _testResult = new TestResult(false, $"✗ Connection failed: {ex.Message}");
     }
