@@ -52,7 +52,7 @@ public class RepositoryEditDialog : ComponentBase
         field.CloseComponent();
         field.OpenComponent<RadzenTextBox>(10);
         field.AddComponentParameter(11, "Placeholder", "e.g. Example Official");
-        field.AddComponentParameter(12, "MaxLength", (long?)100L);
+        field.AddComponentParameter(12, "MaxLength", 100L);
         field.AddComponentParameter(13, "Style", "width: 100%;");
         field.AddComponentParameter(14, "Value", Name);
         // Assigning through ValueChanged keeps the field in sync with the text box. The change
@@ -122,8 +122,8 @@ public class RepositoryEditDialog : ComponentBase
           field.CloseComponent();
           // The spinner limits Priority to 0–1000, and lower values sort ahead.
           field.OpenComponent<RadzenNumeric<int>>(62);
-          field.AddComponentParameter(63, "Min", (decimal?)0m);
-          field.AddComponentParameter(64, "Max", (decimal?)1000m);
+          field.AddComponentParameter(63, "Min", 0m);
+          field.AddComponentParameter(64, "Max", 1000m);
           field.AddComponentParameter(65, "Style", "width: 100%;");
           field.AddComponentParameter(66, "Value", Priority);
           field.AddComponentParameter(67, "ValueChanged", EventCallback.Factory.Create<int>(this, v => Priority = v));

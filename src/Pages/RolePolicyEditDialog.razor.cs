@@ -155,7 +155,7 @@ public class RolePolicyEditDialog : ComponentBase
         builder.OpenComponent<RadzenTextBox>(5);
         builder.AddComponentParameter(6, "Placeholder", "e.g. technitium");
         builder.AddComponentParameter(7, "Style", MonoInputStyle);
-        builder.AddComponentParameter(8, "MaxLength", (long?)200);
+        builder.AddComponentParameter(8, "MaxLength", 200L);
         builder.AddComponentParameter(9, "Value", _moduleId);
         builder.AddComponentParameter(10, "ValueChanged", EventCallback.Factory.Create<string>(this, value => _moduleId = value));
         // The ValueExpression lets Radzen identify the bound field. Without it, a component that
@@ -171,7 +171,7 @@ public class RolePolicyEditDialog : ComponentBase
         builder.OpenComponent<RadzenTextBox>(0);
         builder.AddComponentParameter(1, "Placeholder", "1.2.3");
         builder.AddComponentParameter(2, "Style", MonoInputStyle);
-        builder.AddComponentParameter(3, "MaxLength", (long?)64);
+        builder.AddComponentParameter(3, "MaxLength", 64L);
         builder.AddComponentParameter(4, "Value", _requiredVersion);
         builder.AddComponentParameter(5, "ValueChanged", EventCallback.Factory.Create<string>(this, value => _requiredVersion = value));
         builder.AddComponentParameter(6, "ValueExpression", (Expression<Func<string>>)(() => _requiredVersion));
