@@ -8,7 +8,6 @@ using Microsoft.AspNetCore.Components.Web;
 using Radzen;
 using Radzen.Blazor;
 
-using MelnoLia.ModuleRepository;
 using MelnoLia.ModuleRepository.Models;
 
 namespace MelnoLia.Modules.ModuleBrowser.Pages;
