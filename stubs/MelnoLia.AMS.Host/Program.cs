@@ -22,8 +22,8 @@ if (builder.Configuration["Seed"] is { Length: > 0 } seedFile)
 builder.Services.AddRazorComponents().AddInteractiveServerComponents();
 builder.Services.AddRadzenComponents();
 builder.Services.AddCascadingAuthenticationState();
-builder.Services.AddAuthentication(ConfiguredUserHandler.Scheme)
-    .AddScheme<AuthenticationSchemeOptions, ConfiguredUserHandler>(ConfiguredUserHandler.Scheme, null);
+builder.Services.AddAuthentication(ConfiguredUserHandler.SchemeName)
+    .AddScheme<AuthenticationSchemeOptions, ConfiguredUserHandler>(ConfiguredUserHandler.SchemeName, null);
 builder.Services.AddAuthorization();
 builder.Services.AddSignalR();
 builder.Services.AddMemoryCache();
